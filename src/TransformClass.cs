@@ -353,6 +353,18 @@ namespace CHAMP {
             }
         }
 
+        /// <summary>
+        /// Returns the angle in radians, counterclockwise, that turns the survey line from one
+        /// benchmark to another onto the given bearing. The survey bearing is worked out the way
+        /// calculateGPSBearings does for the GPS points. Example: a survey bearing of 30.5 and a
+        /// bearing of 55.5 give -25 degrees, a turn of 25 degrees clockwise.
+        /// </summary>
+        private double getRotationAngle(int fromIndex, int toIndex, double bearing) {
+            ILine2 line = new LineClass();
+            line.PutCoords(tsBenchmarks[fromIndex], tsBenchmarks[toIndex]);
+            return degrees2radians(trig2geo(radians2degrees(line.Angle)) - bearing);
+        }
+
         private double radians2degrees(double radians) {
             return (radians * 180 / Math.PI);
         }
@@ -695,9 +707,10 @@ namespace CHAMP {
                         gpsLayer = "gps" + key;
                         compassLayer = "compass" + key;
                         // Throws if calculateGPSBearings or setCompassBearing has not filled this
-                        // key, so all six directions must be set before calling.
-                        gpsBearing = gpsBearings[key];
-                        compassBearing = compassBearings[key];
+                        // key, so all six directions must be set before calling. Each bearing is
+                        // turned into the rotation angle that transformPoint takes.
+                        gpsBearing = getRotationAngle(i, j, gpsBearings[key]);
+                        compassBearing = getRotationAngle(i, j, compassBearings[key]);
 
                         if (controlPts != null) {
                             transformFeatures2Graphics(controlPts, hingeTSPoint, gpsBearing, hingeGPSPoint, view, gpsLayer, red);
@@ -864,6 +877,7 @@ namespace CHAMP {
                 bearing = gpsBearings[fromBenchmarkIndex.ToString() + toBenchmarkIndex.ToString()];
             else
                 bearing = compassBearings[fromBenchmarkIndex.ToString() + toBenchmarkIndex.ToString()];
+            bearing = getRotationAngle(fromBenchmarkIndex, toBenchmarkIndex, bearing);
 
             string fcName;
             // The same hinge and bearing are applied to every loaded class, and each one becomes a

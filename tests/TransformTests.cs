@@ -143,6 +143,31 @@ namespace CHAMP.Tests {
         }
 
         [Fact]
+        public void Transform_ExactTurnFitsEveryGpsChoiceAndSaveLandsOnGps() {
+            string dir = CopySample();
+            TransformClass transform = site(dir);
+            transform.transformData(new MapClass(), 1, 2, true);
+            for (int hinge = 1; hinge <= 3; hinge++) {
+                for (int bm = 1; bm <= 3; bm++) {
+                    for (int other = 1; other <= 3; other++) {
+                        if (bm != hinge && other != hinge) {
+                            Assert.True(transform.getError("HGPS" + hinge + bm + other, out double dH));
+                            transform.getError("ZGPS" + hinge + bm + other, out double dZ);
+                            Assert.InRange(Math.Abs(dH) + Math.Abs(dZ), 0, 1e-6);
+                        }
+                    }
+                }
+            }
+            transform.saveData(2, 2, 3, true);
+            NetTopologySuite.Geometries.Geometry[] saved = Shapefile.ReadAllGeometries(Path.Combine(dir, "Site.gdb", "Projected", "ControlPoints1.shp"));
+            for (int i = 1; i <= 3; i++) {
+                double[] gps = turn(survey[i]);
+                NetTopologySuite.Geometries.Coordinate point = saved[i - 1].Coordinate;
+                Assert.InRange(Math.Abs(point.X - gps[0]) + Math.Abs(point.Y - gps[1]) + Math.Abs(point.Z - gps[2]), 0, 1e-6);
+            }
+        }
+
+        [Fact]
         public void Save_WritesACopyOfEveryLoadedClassUnderAFreeName() {
             string dir = CopySample();
             TransformClass transform = site(dir);
