@@ -291,9 +291,9 @@ namespace CHAMP {
         /// <param name="z">The height</param>
         /// <param name="gcsType">The datum from the ellipsoid</param>
         public void setBenchmarkDD(int index, double x, double y, double z, esriSRGeoCSType gcsType) {
-            // Both values are checked against ±180, latitude included. The spatial reference must
-            // already be set, since the point is projected into it.
-            if (x < -180 || x > 180 || y < -180 || y > 180)
+            // Longitude is checked against ±180 and latitude against ±90. The spatial reference
+            // must already be set, since the point is projected into it.
+            if (x < -180 || x > 180 || y < -90 || y > 90)
                 throw new Exception("Invalid coordinate");
             ISpatialReferenceFactory3 origGCS = new SpatialReferenceEnvironmentClass();
             IPoint point = new PointClass();
@@ -308,8 +308,6 @@ namespace CHAMP {
         /// This function sets the coordinates of the specified 
         /// benchmark from geographic coordinates measured in degrees
         /// minutes and seconds.
-        /// 
-        /// Not yet implemented.
         /// </summary>
         /// <param name="index">The index of the benchmark</param>
         /// <param name="x">The longitude coordinate</param>
@@ -317,6 +315,21 @@ namespace CHAMP {
         /// <param name="z">The height</param>
         /// <param name="gcsType">The datum from the ellipsoid</param>
         public void setBenchmarkDMS(int index, string x, string y, double z, esriSRGeoCSType gcsType) {
+            setBenchmarkDD(index, dms2degrees(x), dms2degrees(y), z, gcsType);
+        }
+
+        /// <summary>
+        /// Turns degrees, minutes and seconds, separated by ':', spaces or the marks ° ' ", into
+        /// decimal degrees. A leading '-' (west or south) makes the whole value negative. Example:
+        /// "-116:59:54.78" gives -116.998550.
+        /// </summary>
+        private double dms2degrees(string dms) {
+            string[] parts = dms.Split(new char[] { ':', ' ', '°', '\'', '"' }, StringSplitOptions.RemoveEmptyEntries);
+            double degrees = 0;
+            for (int i = parts.Length - 1; i >= 0; i--) {
+                degrees = Math.Abs(Double.Parse(parts[i], System.Globalization.CultureInfo.InvariantCulture)) + degrees / 60;
+            }
+            return dms.Trim().StartsWith("-") ? -degrees : degrees;
         }
         #endregion
 

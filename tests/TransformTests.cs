@@ -101,9 +101,20 @@ namespace CHAMP.Tests {
         }
 
         [Fact]
-        public void GpsBenchmark_OutOfRangeIsInvalid() {
+        public void GpsBenchmarks_InDecimalDegreesOrDmsLandOnTheirUtmPoints() {
             TransformClass transform = site(CopySample());
-            Assert.Equal("Invalid coordinate", thrown(() => transform.setBenchmarkDD(2, -200, 45, 0, esriSRGeoCSType.esriSRGeoCS_WGS1984)));
+            // BM2 and BM3 from the sample's DD and DMS alone, within millimetres of site()'s exact turn.
+            transform.setBenchmarkProj(2, 0, 0, 0);
+            transform.setBenchmarkProj(3, 0, 0, 0);
+            transform.setBenchmarkDD(2, -116.99756045, 45.04276901, 1204.75, esriSRGeoCSType.esriSRGeoCS_WGS1984);
+            transform.setBenchmarkDMS(3, "-116°59'54.7824\"", "45:2:34.6679", 1203.37, esriSRGeoCSType.esriSRGeoCS_WGS1984);
+            transform.calculateGPSBearings();
+            transform.transformData(new MapClass(), 1, 2, true);
+            foreach (string key in new[] { "HGPS123", "ZGPS123", "HGPS132", "ZGPS132" }) {
+                transform.getError(key, out double error);
+                Assert.InRange(error, -0.05, 0.05);
+            }
+            Assert.Equal("Invalid coordinate", thrown(() => transform.setBenchmarkDD(2, -117, 95, 0, esriSRGeoCSType.esriSRGeoCS_WGS1984)));
         }
 
         [Fact]
