@@ -760,13 +760,13 @@ namespace CHAMP {
                                 key = i.ToString() + j.ToString() + k.ToString();
                                 bmGPSPoint = gpsBenchmarks[k];
                                 bmTransformedPoint = transformPoint(tsBenchmarks[k], hingeTSPoint, hingeGPSPoint, gpsBearing);
-                                // The "H" entry stores the X difference and the "Z" entry the Y
-                                // difference, both as transformed minus GPS, in map units.
-                                errors["HGPS" + key] = bmTransformedPoint.X - bmGPSPoint.X;
-                                errors["ZGPS" + key] = bmTransformedPoint.Y - bmGPSPoint.Y;
+                                // The "H" entry stores the horizontal distance and the "Z" entry the
+                                // height difference, transformed minus GPS, in map units.
+                                errors["HGPS" + key] = Math.Sqrt(Math.Pow(bmTransformedPoint.X - bmGPSPoint.X, 2) + Math.Pow(bmTransformedPoint.Y - bmGPSPoint.Y, 2));
+                                errors["ZGPS" + key] = bmTransformedPoint.Z - bmGPSPoint.Z;
                                 bmTransformedPoint = transformPoint(tsBenchmarks[k], hingeTSPoint, hingeGPSPoint, compassBearing);
-                                errors["HCompass" + key] = bmTransformedPoint.X - bmGPSPoint.X;
-                                errors["ZCompass" + key] = bmTransformedPoint.Y - bmGPSPoint.Y;
+                                errors["HCompass" + key] = Math.Sqrt(Math.Pow(bmTransformedPoint.X - bmGPSPoint.X, 2) + Math.Pow(bmTransformedPoint.Y - bmGPSPoint.Y, 2));
+                                errors["ZCompass" + key] = bmTransformedPoint.Z - bmGPSPoint.Z;
                             }
                         }
                     }

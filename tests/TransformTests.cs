@@ -154,7 +154,7 @@ namespace CHAMP.Tests {
         }
 
         [Fact]
-        public void Transform_ExactTurnFitsEveryGpsChoiceAndSaveLandsOnGps() {
+        public void Transform_FitsAnExactTurnAndReportsPlanAndHeightMisfits() {
             string dir = CopySample();
             TransformClass transform = site(dir);
             transform.transformData(new MapClass(), 1, 2, true);
@@ -169,6 +169,9 @@ namespace CHAMP.Tests {
                     }
                 }
             }
+            // Compass 1 to 2 (57.0, the GPS gives 55.5) under hinge 1 misses BM2 by about 2.2 m.
+            transform.getError("HCompass122", out double miss);
+            Assert.InRange(miss, 2.1, 2.3);
             transform.saveData(2, 2, 3, true);
             NetTopologySuite.Geometries.Geometry[] saved = Shapefile.ReadAllGeometries(Path.Combine(dir, "Site.gdb", "Projected", "ControlPoints1.shp"));
             for (int i = 1; i <= 3; i++) {
@@ -176,6 +179,14 @@ namespace CHAMP.Tests {
                 NetTopologySuite.Geometries.Coordinate point = saved[i - 1].Coordinate;
                 Assert.InRange(Math.Abs(point.X - gps[0]) + Math.Abs(point.Y - gps[1]) + Math.Abs(point.Z - gps[2]), 0, 1e-6);
             }
+            // BM3's GPS position 0.3 m east, 0.4 m north and 0.25 m higher: dH 0.5, dZ -0.25.
+            double[] bm3 = turn(survey[3]);
+            transform.setBenchmarkProj(3, bm3[0] + 0.3, bm3[1] + 0.4, bm3[2] + 0.25);
+            transform.transformData(new MapClass(), 1, 2, true);
+            transform.getError("HGPS123", out double dH3);
+            transform.getError("ZGPS123", out double dZ3);
+            Assert.Equal(0.5, dH3, 6);
+            Assert.Equal(-0.25, dZ3, 6);
         }
 
         [Fact]
