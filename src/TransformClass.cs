@@ -665,8 +665,7 @@ namespace CHAMP {
 
             IFeatureCursor cursor = fc.Search(null, true);
 
-            // Only point and polyline classes are drawn. Any other shape type, polygons included,
-            // adds no graphics.
+            // Point, polyline and polygon classes are drawn. Any other shape type adds no graphics.
             if (fc.ShapeType == esriGeometryType.esriGeometryPoint) {
                 ISimpleMarkerSymbol symbol = new SimpleMarkerSymbolClass();
                 symbol.Size = 5;
@@ -678,8 +677,8 @@ namespace CHAMP {
                     pElement = new MarkerElementClass();
                     (pElement as IMarkerElement).Symbol = symbol;
                     pElement.Geometry = transformPoint(feat.Shape as IPoint, hingePoint, gpsPoint, bearing);
-                    // Elements are added on top of what the layer already holds. Nothing here
-                    // clears a layer, so running it again draws the features twice.
+                    // Elements are added on top of what the layer already holds; transformData
+                    // empties its layers before drawing into them.
                     container.AddElement(pElement, 0);
                     feat = cursor.NextFeature();
                 }
@@ -698,6 +697,20 @@ namespace CHAMP {
                     feat = cursor.NextFeature();
                 }
 
+            }
+            else if (fc.ShapeType == esriGeometryType.esriGeometryPolygon) {
+                ISimpleFillSymbol symbol = new SimpleFillSymbolClass();
+                symbol.Color = color;
+
+                IFeature feat = cursor.NextFeature();
+
+                while (feat != null) {
+                    pElement = new PolygonElementClass();
+                    (pElement as IFillShapeElement).Symbol = symbol;
+                    pElement.Geometry = transformPolygon(feat.Shape as IPolygon, hingePoint, gpsPoint, bearing);
+                    container.AddElement(pElement, 0);
+                    feat = cursor.NextFeature();
+                }
             }
             view.Refresh();
         }
@@ -724,6 +737,10 @@ namespace CHAMP {
                         // turned into the rotation angle that transformPoint takes.
                         gpsBearing = getRotationAngle(i, j, gpsBearings[key]);
                         compassBearing = getRotationAngle(i, j, compassBearings[key]);
+
+                        // empty both graphics layers, so a second run does not draw twice
+                        (getGraphicsLayer(map, gpsLayer) as IGraphicsContainer).DeleteAllElements();
+                        (getGraphicsLayer(map, compassLayer) as IGraphicsContainer).DeleteAllElements();
 
                         if (controlPts != null) {
                             transformFeatures2Graphics(controlPts, hingeTSPoint, gpsBearing, hingeGPSPoint, view, gpsLayer, red);
@@ -772,12 +789,8 @@ namespace CHAMP {
                     }
                 }
             }
-            // The default layer key always puts the smaller index first, whichever of the two
-            // indices was the hinge.
-            if (defaultBearingIndex > defaultHingeIndex)
-                key = defaultHingeIndex.ToString() + defaultBearingIndex.ToString();
-            else
-                key = defaultBearingIndex.ToString() + defaultHingeIndex.ToString();
+            // The default layer is keyed hinge, then bearing benchmark, as the layers are named.
+            key = defaultHingeIndex.ToString() + defaultBearingIndex.ToString();
             if (isBearingGPS)
                 (getGraphicsLayer(map, "gps" + key) as ILayer).Visible = true;
             else

@@ -126,6 +126,35 @@ namespace CHAMP.Tests {
             Assert.True(transform.getError("HCompass213", out _));
         }
 
+        private static List<IElement> elements(IGraphicsContainer layer) {
+            List<IElement> all = new List<IElement>();
+            layer.Reset();
+            for (IElement element = layer.Next(); element != null; element = layer.Next())
+                all.Add(element);
+            return all;
+        }
+
+        [Fact]
+        public void Preview_DrawsHabitatUnitsShowsTheChosenLayerAndRedrawsOnce() {
+            string dir = CopySample();
+            TransformClass transform = site(dir);
+            transform.setHabitatUnits(Path.Combine(dir, "HabitatUnits.shp"));
+            MapClass map = new MapClass();
+            transform.transformData(map, 2, 1, true);
+            ICompositeLayer composite = map.BasicGraphicsLayer as ICompositeLayer;
+            List<ILayer> layers = Enumerable.Range(0, composite.Count).Select(composite.get_Layer).ToList();
+            Assert.Equal(new[] { "gps21" }, layers.Where(layer => layer.Visible).Select(layer => layer.Name));
+            // The Pool unit's first corner (995, 1020, 99.3), turned onto the GPS frame.
+            IPolygon pool = elements(layers.Single(layer => layer.Visible) as IGraphicsContainer).OfType<PolygonElementClass>().First().Geometry as IPolygon;
+            IPoint corner = (pool as IPointCollection).get_Point(0);
+            double[] gps = turn(new[] { 995, 1020, 99.3 });
+            Assert.InRange(Math.Abs(corner.X - gps[0]) + Math.Abs(corner.Y - gps[1]) + Math.Abs(corner.Z - gps[2]), 0, 1e-6);
+            int[] counts = layers.Select(layer => elements(layer as IGraphicsContainer).Count).ToArray();
+            Assert.All(counts, count => Assert.Equal(7, count));
+            transform.transformData(map, 2, 1, true);
+            Assert.Equal(counts, layers.Select(layer => elements(layer as IGraphicsContainer).Count));
+        }
+
         [Fact]
         public void Error_KeyNeverComputedGivesFalseAndMinus999() {
             TransformClass transform = site(CopySample());
