@@ -62,6 +62,22 @@ namespace CHAMP.Tests {
         }
 
         [Fact]
+        public void Start_RunsTheSampleSessionAndGoesOnAfterAnError() {
+            string dir = CopySample();
+            string session = File.ReadAllText(Path.Combine(dir, "session.txt")).Replace("sample/", dir + "/");
+            StringWriter output = new StringWriter();
+            Program.Run(new StringReader(session + "benchmark 1 BM9\nerror HGPS111\n"), output);
+            string[] lines = output.ToString().Split(Environment.NewLine);
+            Assert.Equal("Error: Invalid attribute", Assert.Single(lines, line => line.StartsWith("Error:")));
+            Assert.Equal("HGPS111 -999.000", lines[lines.Length - 2]);
+            // show gps12 prints BM2 at its GPS position.
+            Assert.Contains("500192.131 4987701.516 1204.750", lines);
+            Assert.True(File.Exists(Path.Combine(dir, "champ_report.txt")));
+            string[] saved = { "ControlPoints1.shp", "HabitatUnits.shp", "HardBreaklines1.shp", "SoftBreaklines1.shp", "TopoPoints1.shp", "WaterEdge1.shp" };
+            Assert.Equal(saved, Directory.GetFiles(Path.Combine(dir, "Site.gdb", "Projected"), "*.shp").Select(Path.GetFileName).Order());
+        }
+
+        [Fact]
         public void Workspace_ListsClassesOfOneShapeInsideFeatureDatasetsToo() {
             string dir = CopySample();
             TransformClass transform = open(dir);
