@@ -206,7 +206,7 @@ namespace ESRI.ArcGIS.Geodatabase {
         }
 
         public esriGeometryType ShapeType {
-            get { return ((IFeatureClass)Open()).ShapeType; }
+            get { return FeatureClass.GeometryType(Shapefile.GetShapeType(path)); }
         }
 
         public IEnumDatasetName FeatureClassNames {
@@ -350,13 +350,15 @@ namespace ESRI.ArcGIS.Geodatabase {
         public IWorkspace Workspace { get; }
 
         public esriGeometryType ShapeType {
-            get {
-                if (fields.ShapeType.IsPoint())
-                    return esriGeometryType.esriGeometryPoint;
-                if (fields.ShapeType.IsPolyLine())
-                    return esriGeometryType.esriGeometryPolyline;
-                return fields.ShapeType.IsPolygon() ? esriGeometryType.esriGeometryPolygon : esriGeometryType.esriGeometryNull;
-            }
+            get { return GeometryType(fields.ShapeType); }
+        }
+
+        public static esriGeometryType GeometryType(ShapeType shapeType) {
+            if (shapeType.IsPoint())
+                return esriGeometryType.esriGeometryPoint;
+            if (shapeType.IsPolyLine())
+                return esriGeometryType.esriGeometryPolyline;
+            return shapeType.IsPolygon() ? esriGeometryType.esriGeometryPolygon : esriGeometryType.esriGeometryNull;
         }
 
         public IFields Fields {
