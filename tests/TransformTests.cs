@@ -16,7 +16,7 @@ namespace CHAMP.Tests {
         private static readonly double[][] survey = { null, new[] { 1000.0, 1000, 100 }, new[] { 1042.3, 1071.8, 101.25 }, new[] { 962.5, 1058.4, 99.87 } };
 
         /// <summary>A fresh copy of sample/, without what a run of the start wrote into it.</summary>
-        internal static string CopySample() {
+        private static string CopySample() {
             string dir = Directory.CreateTempSubdirectory("champ").FullName;
             foreach (string file in Directory.GetFiles(sample, "*", SearchOption.AllDirectories).Where(f => !f.Contains("Projected") && !f.Contains("champ_report"))) {
                 string copy = Path.Combine(dir, Path.GetRelativePath(sample, file));
