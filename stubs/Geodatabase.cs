@@ -284,7 +284,7 @@ namespace ESRI.ArcGIS.Geodatabase {
         private readonly string path;
         private readonly string projection;
         private readonly Fields fields;
-        internal readonly List<Feature> Features = new List<Feature>();
+        private readonly List<Feature> features = new List<Feature>();
 
         public FeatureClass(IWorkspace workspace, string path, Fields fields, string projection) {
             Workspace = workspace;
@@ -311,7 +311,7 @@ namespace ESRI.ArcGIS.Geodatabase {
             ShapefileWriterOptions options = new ShapefileWriterOptions(fields.ShapeType, fields.DbfFields);
             options.Projection = projection;
             using (ShapefileWriter writer = Shapefile.OpenWrite(path, options)) {
-                foreach (Feature feature in Features) {
+                foreach (Feature feature in features) {
                     writer.Geometry = PointCollection.ToShape(feature.Shape);
                     for (int i = 0; i < writer.Fields.Count; i++) {
                         object value = feature.get_Value(i + 2);
@@ -323,8 +323,8 @@ namespace ESRI.ArcGIS.Geodatabase {
         }
 
         private object add(Feature feature) {
-            feature.set_Value(0, Features.Count);
-            Features.Add(feature);
+            feature.set_Value(0, features.Count);
+            features.Add(feature);
             return feature.get_Value(0);
         }
 
@@ -395,13 +395,13 @@ namespace ESRI.ArcGIS.Geodatabase {
         /// </summary>
         public IFeatureCursor Search(IQueryFilter filter, bool recycling) {
             if (filter == null)
-                return new FeatureCursor(this, Features);
+                return new FeatureCursor(this, features);
             Match clause = Regex.Match(filter.WhereClause, "^\"(.*)\" = '(.*)'$", RegexOptions.Singleline);
             int index = FindField(clause.Groups[1].Value);
             if (!clause.Success || index < 0)
                 throw new ArgumentException("Invalid where clause: " + filter.WhereClause);
             string value = clause.Groups[2].Value.Replace("''", "'");
-            return new FeatureCursor(this, Features.Where(feature => Convert.ToString(feature.get_Value(index), CultureInfo.InvariantCulture) == value));
+            return new FeatureCursor(this, features.Where(feature => Convert.ToString(feature.get_Value(index), CultureInfo.InvariantCulture) == value));
         }
 
         public IFeatureCursor Update(IQueryFilter filter, bool recycling) {
