@@ -131,7 +131,7 @@ namespace CHAMP {
             string reportPath;
             // For a folder workspace the report goes inside the folder. For a geodatabase it goes
             // next to it, in the parent directory.
-            if (((IWorkspace)dataWorkspace).Type == esriWorkspaceType.esriFileSystemWorkspace) {
+            if (workspace.Type == esriWorkspaceType.esriFileSystemWorkspace) {
                 reportPath = Path.Combine(workspace.PathName, @"champ_report");
             }
             else {
@@ -142,8 +142,7 @@ namespace CHAMP {
             // Picks the first free name: champ_report.txt, then champ_report1.txt,
             // champ_report2.txt and so on. Existing reports are never overwritten.
             while (fileinfo.Exists) {
-                string basename = reportPath;
-                fileinfo = new FileInfo(basename + (n++) + ".txt");
+                fileinfo = new FileInfo(reportPath + (n++) + ".txt");
             }
             reportPath = fileinfo.FullName;
             StreamWriter writer = new StreamWriter(reportPath, false);
