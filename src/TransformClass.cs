@@ -294,9 +294,9 @@ namespace CHAMP {
             // must already be set, since the point is projected into it.
             if (x < -180 || x > 180 || y < -90 || y > 90)
                 throw new Exception("Invalid coordinate");
-            ISpatialReferenceFactory3 origGCS = new SpatialReferenceEnvironmentClass();
+            ISpatialReferenceFactory3 srFactory = new SpatialReferenceEnvironmentClass();
             IPoint point = new PointClass();
-            point.SpatialReference = origGCS.CreateGeographicCoordinateSystem((int)gcsType);
+            point.SpatialReference = srFactory.CreateGeographicCoordinateSystem((int)gcsType);
             point.X = x;
             point.Y = y;
             point.Project(spatialRef);
